@@ -86,7 +86,7 @@ namespace MelviRix.LibPQAnalyzerProxy {
         public double[] m_outFilterUn;
         public int freq;
         public int vol;
-        /// <summary> 初始化 /// </summary>
+        /// <summary> 初始化 </summary>
         public SFilterParam() {
             freq = 50;
             vol = 230;
